@@ -5,7 +5,6 @@ using System.Text;
 
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Workflow;
 using Microsoft.SharePoint.WebControls;
 
 using System.Net.Mail;
