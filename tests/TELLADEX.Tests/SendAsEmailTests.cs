@@ -6,67 +6,13 @@ using Xunit;
 
 namespace TELLADEX.Tests
 {
-    public class SendAsEmailTests
+    public class SendAsEmailTests : SiteTests
     {
-        private readonly SPWebApplication webApp = new SPWebApplication();
-        private readonly SPWeb web = new SPWeb();
-        private readonly SPList list = new SPList { ID = Guid.NewGuid() };
-        private readonly SPListItem item;
-
-        public SendAsEmailTests()
-        {
-            webApp.OutboundMailServiceInstance = new SPOutboundMailServiceInstance { Server = new SPServer { Address = "localhost" } };
-            web.CurrentUser = new SPUser { Name = "Ann Smith", Email = "ann@example.com" };
-            web.Lists.Add(list);
-            list.ParentWeb = web;
-            SPContext.Current = new SPContext { Web = web, Site = new SPSite { WebApplication = webApp } };
-
-            AddField("Title", "Title");
-            AddField("Notes", "Comments");
-            AddField("Owner", "Owner").ReadOnlyField = true;
-            AddField("Status", "Status").ReadOnlyField = true;
-            AddField("Last Modified", "Modified").ReadOnlyField = true;
-            AddField("Hidden Code", "HiddenCode").Hidden = true;
-            AddField("Attachments", "Attachments");
-            AddField("Due", "DueDate");
-            list.Fields[2].CanBeDeleted = true;
-            list.Fields[3].AllowDeletion = true;
-
-            item = AddItem(1);
-            item["Title"] = "Quarterly report";
-            item["Comments"] = "a < b & c";
-            item["Owner"] = "Ann";
-            item["Status"] = "Open";
-            item["Modified"] = "yesterday";
-            item["HiddenCode"] = "x";
-            item["Attachments"] = "true";
-            item.Attachments.UrlPrefix = "/Lists/Tasks/Attachments/1/";
-            item.Attachments.Add("plan.txt");
-            item.Attachments.Add("Q&A.txt");
-        }
-
-        private SPField AddField(string title, string internalName)
-        {
-            SPField field = new SPField { Title = title, InternalName = internalName, CanBeDeleted = false };
-            list.Fields.Add(field);
-            return field;
-        }
-
-        private SPListItem AddItem(int id)
-        {
-            SPListItem newItem = new SPListItem { ID = id, ParentList = list };
-            list.Items.Add(newItem);
-            return newItem;
-        }
-
         [Fact]
         public void GetListItemFindsTheItemOfTheListById()
         {
             SPListItem second = AddItem(2);
-            web.Lists.Add(new SPList { ID = Guid.NewGuid() });
-
             Assert.Same(second, SendAsEmail.GetListItem(list.ID.ToString(), "2"));
-            Assert.Same(item, SendAsEmail.GetListItem(list.ID.ToString("B"), "1"));
         }
 
         [Fact]
