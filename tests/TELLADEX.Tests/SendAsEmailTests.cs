@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Administration;
 using Xunit;
 
 namespace TELLADEX.Tests
