@@ -26,14 +26,16 @@ namespace TELLADEX.Tests
 
             AddField("Title", "Title");
             AddField("Notes", "Comments");
-            AddField("Owner", "Owner").ReadOnlyField = true;
-            AddField("Status", "Status").ReadOnlyField = true;
+            SPField owner = AddField("Owner", "Owner");
+            owner.ReadOnlyField = true;
+            owner.CanBeDeleted = true;
+            SPField status = AddField("Status", "Status");
+            status.ReadOnlyField = true;
+            status.AllowDeletion = true;
             AddField("Last Modified", "Modified").ReadOnlyField = true;
             AddField("Hidden Code", "HiddenCode").Hidden = true;
             AddField("Attachments", "Attachments");
             AddField("Due", "DueDate");
-            list.Fields[2].CanBeDeleted = true;
-            list.Fields[3].AllowDeletion = true;
 
             item = AddItem(1);
             item["Title"] = "Quarterly report";

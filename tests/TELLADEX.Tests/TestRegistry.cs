@@ -23,7 +23,7 @@ namespace TELLADEX.Tests
 
         public static RegistryKey OpenAppKey(string appName)
         {
-            return Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Fabrikam Tools\" + appName, true);
+            return Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Fabrikam Tools\" + appName);
         }
     }
 }
