@@ -43,7 +43,7 @@ namespace TELLADEX.Tests
             Assert.Equal(message, mail.HtmlBody);
             Assert.Equal("sharepoint@example.com", mail.From.ToString());
             Assert.Equal("a@example.com, b@example.com", mail.To.ToString());
-            Assert.Equal("a@example.com, b@example.com", mail.Cc.ToString());
+            Assert.Empty(mail.Cc);
             Assert.Equal("\"Ann Smith\" <ann@example.com>", mail.ReplyTo.ToString());
             Assert.Equal("\"Ann Smith\" <ann@example.com>", mail.Sender.ToString());
             Assert.Equal(new[] { "plan.txt", "Q&A.txt" }, mail.Attachments.Select(a => a.ContentDisposition.FileName));

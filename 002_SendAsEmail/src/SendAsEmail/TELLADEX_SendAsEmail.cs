@@ -333,12 +333,6 @@ namespace TELLADEX
                 mailMessage.To.Add(emailAddress);
             }
 
-            //Add CC Email Addresses
-            foreach (MailAddress emailAddress in GetMailAddresses(emailTo))
-            {
-                mailMessage.CC.Add(emailAddress);
-            }
-
             //Set From & Reply To Email Addresses
             MailAddress sender = GetSenderMailAddress();
             if (sender != null)
