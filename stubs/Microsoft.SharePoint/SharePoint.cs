@@ -141,13 +141,9 @@ namespace Microsoft.SharePoint.Administration
         public string OutboundMailReplyToAddress { get; set; }
     }
 
-    public class SPServiceInstance
+    public class SPOutboundMailServiceInstance
     {
         public SPServer Server { get; set; }
-    }
-
-    public class SPOutboundMailServiceInstance : SPServiceInstance
-    {
     }
 
     public class SPServer

@@ -43,11 +43,8 @@ namespace TELLADEX
             {
                 htmlBuilder.Append("<ul>");
 
-                string attachmentFileName;
-
-                foreach (string attachmentUrl in li.Attachments)
+                foreach (string attachmentFileName in li.Attachments)
                 {
-                    attachmentFileName = attachmentUrl;
                     htmlBuilder.Append(GetAttachmentLink(li.Attachments.UrlPrefix + attachmentFileName, attachmentFileName));
                 }
 
@@ -73,10 +70,8 @@ namespace TELLADEX
             if (s.Trim().Length > 0)
             {
                 string[] addresses = s.Trim().Split(new char[] { ',', ';' });
-                string address;
-                for (int i = 0; i < addresses.Length; i++)
+                foreach (string address in addresses)
                 {
-                    address = addresses[i];
                     if (address.Trim() != "")
                     {
                         mailAddresses.Add(new MailAddress(address.Trim()));
@@ -140,7 +135,7 @@ namespace TELLADEX
             if (messageFormat != SendAsEmail.MessageFormat.HtmlTable)
             {
                 // Determine maximum line length for fields.
-                foreach (SPField fld in (SPFieldCollection)li.Fields)
+                foreach (SPField fld in li.Fields)
                 {
                     try
                     {
@@ -175,7 +170,7 @@ namespace TELLADEX
             string fldtitle;
             string fldvalue;
             object rawValue;
-            foreach (SPField fld in (SPFieldCollection)li.Fields)
+            foreach (SPField fld in li.Fields)
             {
                 fldtitle = "";
                 fldvalue = "";
@@ -269,7 +264,7 @@ namespace TELLADEX
         {
             SPWebApplication webApp = SPContext.Current.Site.WebApplication;
             return ((webApp.OutboundMailServiceInstance != null) &&
-                ((SPServiceInstance)webApp.OutboundMailServiceInstance).Server != null);
+                webApp.OutboundMailServiceInstance.Server != null);
         }
 
         public static MailAddress GetSenderMailAddress()
@@ -310,7 +305,7 @@ namespace TELLADEX
             }
 
             SPWebApplication webApp = SPContext.Current.Site.WebApplication;
-            string outboundMailServer = ((SPServiceInstance)webApp.OutboundMailServiceInstance).Server.Address;
+            string outboundMailServer = webApp.OutboundMailServiceInstance.Server.Address;
             string outboundMailSenderAddress = webApp.OutboundMailSenderAddress;
             string outboundMailReplyToAddress = webApp.OutboundMailReplyToAddress;
 
